@@ -1,0 +1,1 @@
+CREATE TABLE "FileManager" ("ID" uuid PRIMARY KEY, "Name" text, "ContainerName" text);

@@ -1,0 +1,6 @@
+namespace Indigo.Standard.Data
+{
+    public interface IData<T, TKey>
+    {
+    }
+}
