@@ -2,8 +2,8 @@
 # Starts PostgreSQL 15 in a temporary folder with the schema, runs the tests, stops PostgreSQL.
 set -u
 cd "$(dirname "$0")"
-pg=/usr/lib/postgresql/15/bin
-[ -x "$pg/initdb" ] || { apt-get update -q && apt-get install -y -q postgresql-15; } || exit 1
+dpkg -s postgresql-15 >/dev/null 2>&1 || { apt-get update -q && apt-get install -y -q postgresql-15; } || exit 1
+pg=$(dirname "$(dpkg -L postgresql-15 | grep '/bin/initdb$')")
 data=$(mktemp -d)
 chown postgres "$data"
 as_postgres() { runuser -u postgres -- "$@"; }
