@@ -54,7 +54,9 @@ namespace Indigo.Sinapsis.Data.Servless.Tests
         public async Task RegisterAudit_BlanksThePricesOfCreatedOffers()
         {
             var audit = new AuditLog { Action = Action.Create, Fact = Fact.Externo, Entity = Entity.BiddintOfferSupplier };
-            await new FxAuditProxy(false, new List<BiddinOfferSupplier<Guid>> { Offer(10m), Offer(25.5m) }).RegisterAudit(audit);
+            var offers = new List<BiddinOfferSupplier<Guid>> { Offer(10m), Offer(25.5m) };
+            await new FxAuditProxy(false, offers).RegisterAudit(audit);
+            Assert.Equal(new[] { 10m, 25.5m }, offers.Select(o => o.ProductSupplierProduct.Price));
             var stored = JsonConvert.DeserializeObject<List<BiddinOfferSupplier<Guid>>>((string)Stored("audit", audit.AuditID)["Next_Value"]);
             Assert.Equal(2, stored.Count);
             Assert.All(stored, o => Assert.Equal(0m, o.ProductSupplierProduct.Price));
@@ -64,11 +66,12 @@ namespace Indigo.Sinapsis.Data.Servless.Tests
         public async Task RegisterAudit_SendsATooLargeValueToTheFileManager()
         {
             var audit = new AuditLog { Entity = Entity.FileManager };
-            await new FxAuditProxy(false, new string('x', 1000001)).RegisterAudit(audit);
+            var value = "Año " + new string('x', 1000000);
+            await new FxAuditProxy(false, value).RegisterAudit(audit);
             Assert.Equal(audit.AuditID.ToString(), (string)Stored("audit", audit.AuditID)["Next_Value"]);
             var file = new FileDescriptor { Name = audit.AuditID + ".json", ContainerName = Setting("ContainerAudit"), IdFolder = Guid.Parse(Setting("FoldertoAudit")) };
             Assert.Contains(await new FxAzureFileManagerProxy().GetFiles(file), f => f.Name == file.Name);
-            Assert.Equal(1000003, (await new FxAzureFileManagerProxy().GetFile(file)).Length);
+            Assert.Equal(JsonConvert.SerializeObject(value), Encoding.UTF8.GetString(await new FxAzureFileManagerProxy().GetFile(file)));
         }
 
         [Fact]

@@ -54,6 +54,7 @@ namespace Indigo.Sinapsis.Servless.Proxies
             try
             {
                 List<Core.Domain.Bidding.BiddinOfferSupplier<Guid>> list = (List<Core.Domain.Bidding.BiddinOfferSupplier<Guid>>)MyObject;
+                list = JsonConvert.DeserializeObject<List<Core.Domain.Bidding.BiddinOfferSupplier<Guid>>>(SerializeObject(list));
                 var lista = list.Select(c => { c.ProductSupplierProduct.Price = 0; return c; }).ToList();
                 return SerializeObject(list);
             }
@@ -184,7 +185,7 @@ namespace Indigo.Sinapsis.Servless.Proxies
                 IdFolder = IDFileStore,
                 TypeFile = ".json",
                 Name = auditLog.AuditID.ToString() + ".json",
-                FileData = Encoding.ASCII.GetBytes(auditLog.Next_Value),
+                FileData = Encoding.UTF8.GetBytes(auditLog.Next_Value),
                 Identifier = auditLog.AuditID
             };//file name IDAudit
             _manager.Add(fileDescription).Wait();
