@@ -117,12 +117,12 @@ namespace Indigo.Sinapsis.Servless.Proxies
             {
                 using (var client = new HttpClient())
                 {
-                    client.BaseAddress = new Uri(FxGetUrlRegActivation(audit.CompanyID));
+                    client.BaseAddress = new Uri(FxGetUrlAudit(audit.CompanyID));
                     client.DefaultRequestHeaders.Accept.Clear();
                     client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));             
                     var jsonsender = JsonConvert.SerializeObject(ConvertDocument(audit), Formatting.None, new JsonSerializerSettings() { ReferenceLoopHandling = ReferenceLoopHandling.Ignore });
                     var newBody = new StringContent(jsonsender, Encoding.UTF8, "application/json");                        
-                    HttpResponseMessage response = await client.PostAsync(FxGetRegActivation,newBody);
+                    HttpResponseMessage response = await client.PostAsync(FxGetAPIAudit,newBody);
                     if (response.StatusCode != HttpStatusCode.OK)
                     {
                         throw new ApplicationException("Se presento un error al enviar la notificación, codigo de error" + response.StatusCode.ToString());
@@ -197,7 +197,7 @@ namespace Indigo.Sinapsis.Servless.Proxies
             {
                 using (var client = new HttpClient())
                 {
-                    client.BaseAddress = new Uri(FxGetUrlRegActivation(Guid.Empty));
+                    client.BaseAddress = new Uri(FxGetUrlAudit(Guid.Empty));
                     client.DefaultRequestHeaders.Accept.Clear();
                     client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                     HttpResponseMessage response = await client.GetAsync(FxGetEvents + "/" + StartDate.ToString("yyyy-MM-dd") + "T00:00:00/" + FinalDate.ToString("yyyy-MM-dd") + "T23:59:59");
@@ -212,7 +212,7 @@ namespace Indigo.Sinapsis.Servless.Proxies
                 throw new ApplicationException("Problems with report error to RegEvent", ex);
             }
         }
-        private string FxGetUrlRegActivation(Guid CompanyID)
+        private string FxGetUrlAudit(Guid CompanyID)
         {
             string UrlReturn= string.Empty;
             if (CompanyID.Equals(Guid.Empty))
@@ -226,7 +226,7 @@ namespace Indigo.Sinapsis.Servless.Proxies
             return UrlReturn;          
         }
 
-        private string FxGetRegActivation
+        private string FxGetAPIAudit
         {
             get
             {
