@@ -55,7 +55,7 @@ namespace Indigo.Sinapsis.Servless.Proxies
             {
                 List<Core.Domain.Bidding.BiddinOfferSupplier<Guid>> list = (List<Core.Domain.Bidding.BiddinOfferSupplier<Guid>>)MyObject;
                 list = JsonConvert.DeserializeObject<List<Core.Domain.Bidding.BiddinOfferSupplier<Guid>>>(SerializeObject(list));
-                var lista = list.Select(c => { c.ProductSupplierProduct.Price = 0; return c; }).ToList();
+                list.Select(c => { c.ProductSupplierProduct.Price = 0; return c; }).ToList();
                 return SerializeObject(list);
             }
             catch (Exception ex)
@@ -83,9 +83,8 @@ namespace Indigo.Sinapsis.Servless.Proxies
             try
             {
                 _data = new DAOAudit<AuditResponse<Guid>>();
-                var response = new object();
                 audit.ObjectID = GetID(_MyObject);
-                response = ((DAOAudit<AuditResponse<Guid>>)_data).GetPreviousValue(audit.Entity, audit.ObjectID);
+                var response = ((DAOAudit<AuditResponse<Guid>>)_data).GetPreviousValue(audit.Entity, audit.ObjectID);
                 audit.Previous_Value = SerializeObject(response);
                 return audit;
             }
@@ -129,7 +128,7 @@ namespace Indigo.Sinapsis.Servless.Proxies
                     }
                     else
                     {
-                        var datos = await response.Content.ReadAsStringAsync();
+                        await response.Content.ReadAsStringAsync();
                      
                     }
                 }

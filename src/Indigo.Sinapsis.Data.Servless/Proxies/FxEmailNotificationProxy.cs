@@ -22,7 +22,7 @@ namespace Indigo.Sinapsis.Servless.Proxies
             HttpResponseMessage response = await client.PostAsync(FxGetEmailNotification, newBody);
             if (response.StatusCode != HttpStatusCode.OK)
                 throw new ApplicationException("Se presento un error al enviar la notificación, codigo de error" + response.StatusCode.ToString());
-            var datos = await response.Content.ReadAsStringAsync();
+            await response.Content.ReadAsStringAsync();
         }
         private string GetUrlNotification
         {

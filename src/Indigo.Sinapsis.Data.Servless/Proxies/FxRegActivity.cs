@@ -49,7 +49,7 @@ namespace Indigo.Sinapsis.Servless.Proxies
                     HttpResponseMessage response = await client.PostAsync(FxGetRegActivation, newBody);
                     if (response.StatusCode != HttpStatusCode.OK)
                     {
-                        var datos = await response.Content.ReadAsStringAsync();
+                        await response.Content.ReadAsStringAsync();
                         throw new ApplicationException("Se presento un error al enviar la notificación, codigo de error" + response.StatusCode.ToString());
                     }
 
