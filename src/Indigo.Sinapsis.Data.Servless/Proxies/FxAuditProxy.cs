@@ -21,7 +21,6 @@ namespace Indigo.Sinapsis.Servless.Proxies
     {
         private bool _AuditAdvance;
         private IData<AuditResponse<Guid>, Guid> _data;
-        private AuditLog _auditLog;
         private object _MyObject;
         private FxAzureFileManagerProxy _manager;
 
